@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
+using EvleLia;
 
 internal sealed class UpdaterServiceBase : ServiceBase
 {
