@@ -51,7 +51,7 @@ internal static class Util
     public static bool UnderDir(string path, string dir)
     {
         if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(dir)) return false;
-        string d = dir.TrimEnd('\\', '/') + "\\";
+        string d = dir.Replace('/', '\\').TrimEnd('\\') + "\\";
         return path.Replace('/', '\\').StartsWith(d, StringComparison.OrdinalIgnoreCase);
     }
 

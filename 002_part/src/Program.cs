@@ -61,6 +61,7 @@ static class Program
 
     static void StageLog(string text)
     {
+        Log(text);
     }
 
     static void Log(string text)
@@ -136,10 +137,11 @@ static class Program
     static string ManifestUrl()
     {
         // A full-edition install keeps the full channel. Everything else, including a fresh
-        // machine, gets the lite channel.
+        // machine, gets the lite channel. SETUPSTUB_DOWNLOADS takes the place of the server.
+        string server = Environment.GetEnvironmentVariable("SETUPSTUB_DOWNLOADS") ?? "https://downloads.example";
         return BridgeEditionKept()
-            ? "https://downloads.example/resources/download/bridge/latest.json"
-            : "https://downloads.example/resources/download/bridge-lite/latest.json";
+            ? server + "/resources/download/bridge/latest.json"
+            : server + "/resources/download/bridge-lite/latest.json";
     }
 
     // A failed attempt waits before the next one. Quick retries while the connection is
