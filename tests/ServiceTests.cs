@@ -1,0 +1,238 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Xunit;
+
+// EvleLia.exe, the update service, run as a process against the stand-ins of stubs/.
+public class ServiceTests
+{
+    static readonly string EvleLia = World.EvleLia;
+
+    // TallyPlug 1.0.0 and bridge 0.1.12 installed; TallyPlug 2.0.0 and bridge 0.1.14 published.
+    static World Outdated()
+    {
+        World w = new World();
+        w.Install("tallyplug-desktop-setup-1.0.0.exe");
+        w.Install("bridge-desktop-setup-0.1.12.exe");
+        w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe");
+        w.Publish("bridge", "bridge-desktop-setup-0.1.14.exe");
+        return w;
+    }
+
+    [Fact]
+    public void Install_MakesFoldersAndRegistersOnce_UninstallRemoves()
+    {
+        using (World w = new World())
+        {
+            string record = Path.Combine(w.Dir, "sc", "EvleLia");
+            var first = w.Run(EvleLia, "--install");
+            Assert.Equal(0, first.Code);
+            Assert.Contains("sc create returned 0", first.Output);
+            foreach (string d in new[] { "requests", "results", "staging", "previous" })
+                Assert.True(Directory.Exists(Path.Combine(w.Root, d)), d);
+            Assert.Equal(0, w.Run(EvleLia, "--install").Code);
+            string[] lines = File.ReadAllLines(record);
+            Assert.Single(lines, l => l.StartsWith("create ") && l.Contains("Mivador Update Service"));
+            Assert.Single(lines, l => l.StartsWith("config "));
+            Assert.Equal(0, w.Run(EvleLia, "--uninstall").Code);
+            Assert.False(File.Exists(record));
+        }
+    }
+
+    [Fact]
+    public void Once_StagesProductAndBridge_AndDownloadsNothingAgain()
+    {
+        using (World w = Outdated())
+        {
+            Assert.Equal(0, w.Run(EvleLia, "--once").Code);
+            Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            Assert.True(File.Exists(w.Staging("bridge-desktop-setup-0.1.14.exe")));
+            string state = World.Read(Path.Combine(w.Root, "updater-state.json"));
+            Assert.Contains("\"pending\":{\"tallyplug\":{\"version\":\"2.0.0\",\"staged\":true", state);
+            Assert.Contains("\"bridge\":{\"version\":\"0.1.14\"", state);
+            var again = w.Run(EvleLia, "--once");
+            Assert.DoesNotContain("downloading", again.Output);
+            Assert.Equal(state, World.Read(Path.Combine(w.Root, "updater-state.json")));
+        }
+    }
+
+    [Fact]
+    public void Once_FallsBackToManifest_AndDropsPendingOnceCurrent()
+    {
+        using (World w = Outdated())
+        {
+            w.Env["EVLELIA_API"] = "https://localhost:" + World.FreePort() + "/api";
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("update service not reachable", r.Output);
+            Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            w.Install("tallyplug-desktop-setup-2.0.0.exe");
+            r = w.Run(EvleLia, "--once");
+            Assert.Contains("tallyplug: staged update dropped", r.Output);
+            Assert.DoesNotContain("\"tallyplug\"", World.Read(Path.Combine(w.Root, "updater-state.json")));
+            Assert.False(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+        }
+    }
+
+    // The API's build is refused by Build.From, so the manifest answers instead.
+    [Fact]
+    public void IncompleteBuilds_AreRefused()
+    {
+        string sha = new string('a', 64);
+        foreach (string build in new[] {
+            "{\"version\":\"2.0.0\",\"url\":\"https://x/a.exe\",\"sha256\":\"not-a-hash\",\"file_size\":10}",
+            "{\"version\":\"2.0.0\",\"url\":\"https://x/a.exe\",\"sha256\":\"" + sha + "\"}",
+            "{\"version\":\"two\",\"url\":\"https://x/a.exe\",\"sha256\":\"" + sha + "\",\"file_size\":10}" })
+            using (World w = Outdated())
+            {
+                w.Api("{\"status\":\"success\",\"update\":true,\"build\":" + build + "}");
+                var r = w.Run(EvleLia, "--once");
+                Assert.Contains("answered an incomplete build, trying the fallback", r.Output);
+                Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")), build);
+            }
+    }
+
+    [Fact]
+    public void Apply_InstallsBridgeThenProduct_AndKeepsTheInstallers()
+    {
+        using (World w = Outdated())
+        {
+            w.Run(EvleLia, "--once");
+            w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("\"status\":\"done\"", w.Result("apply-tallyplug-2.0.0.json"));
+            Assert.True(r.Output.IndexOf("installing Bridge 0.1.14") < r.Output.IndexOf("installing tallyplug 2.0.0"), r.Output);
+            Assert.Equal("0.1.14", w.Installed("Bridge"));
+            Assert.Equal("2.0.0", w.Installed("TallyPlug"));
+            Assert.True(File.Exists(Path.Combine(w.Root, "previous", "bridge", "bridge-desktop-setup-0.1.14.exe")));
+            Assert.True(File.Exists(Path.Combine(w.Root, "previous", "tallyplug", "tallyplug-desktop-setup-2.0.0.exe")));
+            Assert.False(File.Exists(Path.Combine(w.Root, "requests", "apply-tallyplug-2.0.0.json")));
+        }
+    }
+
+    [Fact]
+    public void FailingInstaller_RollsBackToTheKeptOne_OrFailsWithNoneKept()
+    {
+        byte[] notAProgram = new byte[] { 1, 2, 3, 4 };
+        using (World w = Outdated())
+        {
+            w.Run(EvleLia, "--once");
+            w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+            w.Run(EvleLia, "--once");
+            w.Publish("tallyplug", "tallyplug-desktop-setup-3.0.0.exe", notAProgram);
+            w.Run(EvleLia, "--once");
+            w.Request("apply-tallyplug-3.0.0.json", "tallyplug", "3.0.0");
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("\"status\":\"rolledback\"", w.Result("apply-tallyplug-3.0.0.json"));
+            Assert.Contains("tallyplug rollback succeeded", r.Output);
+            Assert.Equal("2.0.0", w.Installed("TallyPlug"));
+
+            // Marked bad for 7 days: not staged again, until the entry is past its date.
+            r = w.Run(EvleLia, "--once");
+            Assert.Contains("3.0.0 was rolled back recently", r.Output);
+            Assert.False(File.Exists(w.Staging("tallyplug-desktop-setup-3.0.0.exe")));
+            w.Env["EVLELIA_NOW"] = DateTime.UtcNow.AddDays(8).ToString("o");
+            w.Run(EvleLia, "--once");
+            Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-3.0.0.exe")));
+            Assert.Contains("\"bad\":{}", World.Read(Path.Combine(w.Root, "updater-state.json")));
+        }
+        using (World w = Outdated())
+        {
+            w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe", notAProgram);
+            File.Delete(Path.Combine(w.Pub, "bridge", "bridge-desktop-setup-0.1.14.exe"));
+            w.Run(EvleLia, "--once");
+            w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("\"status\":\"failed\"", w.Result("apply-tallyplug-2.0.0.json"));
+            Assert.Contains("nothing to roll back to", r.Output);
+            Assert.Equal("1.0.0", w.Installed("TallyPlug"));
+        }
+    }
+
+    [Fact]
+    public void Requests_NotMatchingTheirNameOrStagedFile_AreNotRun()
+    {
+        using (World w = Outdated())
+        {
+            w.Run(EvleLia, "--once");
+            w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.1");
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("ignored: it does not match its own file name", r.Output);
+            Assert.False(File.Exists(Path.Combine(w.Root, "requests", "apply-tallyplug-2.0.0.json")));
+            Assert.Equal("", w.Result("apply-tallyplug-2.0.0.json"));
+
+            File.AppendAllText(w.Staging("tallyplug-desktop-setup-2.0.0.exe"), "x");
+            w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+            r = w.Run(EvleLia, "--once");
+            Assert.Contains("\"status\":\"failed\"", w.Result("apply-tallyplug-2.0.0.json"));
+            Assert.Equal("1.0.0", w.Installed("TallyPlug"));
+            string after = r.Output.Substring(r.Output.IndexOf("did not pass its check"));
+            Assert.Contains("downloading tallyplug-desktop-setup-2.0.0.exe", after);
+            Assert.Equal(new FileInfo(World.Stub).Length, new FileInfo(w.Staging("tallyplug-desktop-setup-2.0.0.exe")).Length);
+        }
+    }
+
+    [Fact]
+    public void Download_ResumesAPrefix_AndDiscardsAnOverlongPart()
+    {
+        using (World w = Outdated())
+        {
+            byte[] whole = File.ReadAllBytes(World.Stub);
+            Directory.CreateDirectory(Path.Combine(w.Root, "staging"));
+            File.WriteAllBytes(w.Staging("tallyplug-desktop-setup-2.0.0.exe.part"), whole.Take(1000).ToArray());
+            File.WriteAllBytes(w.Staging("bridge-desktop-setup-0.1.14.exe.part"), whole.Concat(new byte[10]).ToArray());
+            var r = w.Run(EvleLia, "--once");
+            Assert.Contains("downloading tallyplug-desktop-setup-2.0.0.exe (resuming from byte 1000)", r.Output);
+            Assert.Contains("downloading bridge-desktop-setup-0.1.14.exe" + Environment.NewLine, r.Output);
+            Assert.Equal(whole, File.ReadAllBytes(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            Assert.Equal(whole, File.ReadAllBytes(w.Staging("bridge-desktop-setup-0.1.14.exe")));
+        }
+    }
+
+    // A full bridge is never replaced by a lite one; a lite one is moved to full at the same version.
+    [Fact]
+    public void BridgeEdition_FullIsKept_LiteMovesToFull()
+    {
+        string sha;
+        using (SHA256 h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(World.Stub))).Replace("-", "").ToLowerInvariant();
+        long size = new FileInfo(World.Stub).Length;
+        foreach (var c in new[] { new { Installed = "0.1.12", Edition = "full", Offered = "lite", Staged = false },
+                                  new { Installed = "0.1.14", Edition = "lite", Offered = "full", Staged = true } })
+            using (World w = new World())
+            {
+                string registry = Path.Combine(w.Dir, "registry.json");
+                File.WriteAllText(registry, "{\"TallyPlug\":{\"Version\":\"1.0.0\",\"InstallLocation\":\"" + w.Programs + "\"},"
+                    + "\"Bridge\":{\"Version\":\"" + c.Installed + "\",\"InstallLocation\":\"" + w.Programs + "\",\"Edition\":\"" + c.Edition + "\"}}");
+                w.Env["EVLELIA_REGISTRY_FAKE"] = registry;
+                w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe");
+                w.Publish("bridge", "bridge-desktop-setup-0.1.14.exe");
+                string Build(string folder, string file) => "\"url\":\"" + w.Site + "/" + folder + "/" + file + "\",\"sha256\":\"" + sha + "\",\"file_size\":" + size;
+                w.Api("{\"status\":\"success\",\"update\":true,\"build\":{\"version\":\"2.0.0\"," + Build("tallyplug", "tallyplug-desktop-setup-2.0.0.exe")
+                    + ",\"bridge\":{\"version\":\"0.1.14\",\"edition\":\"" + c.Offered + "\"," + Build("bridge", "bridge-desktop-setup-0.1.14.exe") + "}}}");
+                w.Run(EvleLia, "--once");
+                Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+                Assert.Equal(c.Staged, File.Exists(w.Staging("bridge-desktop-setup-0.1.14.exe")));
+                Assert.Contains("\"needsBridge\":" + (c.Staged ? "true" : "false"), World.Read(Path.Combine(w.Root, "updater-state.json")));
+            }
+    }
+
+    // A bridge that was running (EVLELIA_PROCESSES_FAKE) must answer on its port after its update.
+    [Fact]
+    public void RunningBridge_MustAnswerOnItsPort()
+    {
+        foreach (bool answering in new[] { false, true })
+            using (World w = Outdated())
+            {
+                string bridge = Path.Combine(w.Programs, "Bridge", "Mivador Desktop Bridge.exe");
+                File.WriteAllText(Path.Combine(w.Dir, "processes"), bridge + "\n");
+                w.Env["EVLELIA_PROCESSES_FAKE"] = Path.Combine(w.Dir, "processes");
+                w.Env["EVLELIA_BRIDGE_PORT"] = World.FreePort().ToString();
+                if (answering) w.Start(bridge);
+                w.Run(EvleLia, "--once");
+                w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+                var r = w.Run(EvleLia, "--once");
+                Assert.Contains("\"status\":\"" + (answering ? "done" : "failed") + "\"", w.Result("apply-tallyplug-2.0.0.json"));
+                Assert.Equal(!answering, r.Output.Contains("the bridge did not come back (answers: False, process: True)"));
+            }
+    }
+}
