@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -8,17 +9,6 @@ using Xunit;
 public class ServiceTests
 {
     static readonly string EvleLia = World.EvleLia;
-
-    // TallyPlug 1.0.0 and bridge 0.1.12 installed; TallyPlug 2.0.0 and bridge 0.1.14 published.
-    static World Outdated()
-    {
-        World w = new World();
-        w.Install("tallyplug-desktop-setup-1.0.0.exe");
-        w.Install("bridge-desktop-setup-0.1.12.exe");
-        w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe");
-        w.Publish("bridge", "bridge-desktop-setup-0.1.14.exe");
-        return w;
-    }
 
     [Fact]
     public void Install_MakesFoldersAndRegistersOnce_UninstallRemoves()
@@ -43,7 +33,7 @@ public class ServiceTests
     [Fact]
     public void Once_StagesProductAndBridge_AndDownloadsNothingAgain()
     {
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             Assert.Equal(0, w.Run(EvleLia, "--once").Code);
             Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
@@ -60,7 +50,7 @@ public class ServiceTests
     [Fact]
     public void Once_FallsBackToManifest_AndDropsPendingOnceCurrent()
     {
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             w.Env["EVLELIA_API"] = "https://localhost:" + World.FreePort() + "/api";
             var r = w.Run(EvleLia, "--once");
@@ -83,7 +73,7 @@ public class ServiceTests
             "{\"version\":\"2.0.0\",\"url\":\"https://x/a.exe\",\"sha256\":\"not-a-hash\",\"file_size\":10}",
             "{\"version\":\"2.0.0\",\"url\":\"https://x/a.exe\",\"sha256\":\"" + sha + "\"}",
             "{\"version\":\"two\",\"url\":\"https://x/a.exe\",\"sha256\":\"" + sha + "\",\"file_size\":10}" })
-            using (World w = Outdated())
+            using (World w = World.Outdated())
             {
                 w.Api("{\"status\":\"success\",\"update\":true,\"build\":" + build + "}");
                 var r = w.Run(EvleLia, "--once");
@@ -95,7 +85,7 @@ public class ServiceTests
     [Fact]
     public void Apply_InstallsBridgeThenProduct_AndKeepsTheInstallers()
     {
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             w.Run(EvleLia, "--once");
             w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
@@ -114,7 +104,7 @@ public class ServiceTests
     public void FailingInstaller_RollsBackToTheKeptOne_OrFailsWithNoneKept()
     {
         byte[] notAProgram = new byte[] { 1, 2, 3, 4 };
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             w.Run(EvleLia, "--once");
             w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
@@ -136,7 +126,7 @@ public class ServiceTests
             Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-3.0.0.exe")));
             Assert.Contains("\"bad\":{}", World.Read(Path.Combine(w.Root, "updater-state.json")));
         }
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe", notAProgram);
             File.Delete(Path.Combine(w.Pub, "bridge", "bridge-desktop-setup-0.1.14.exe"));
@@ -152,7 +142,7 @@ public class ServiceTests
     [Fact]
     public void Requests_NotMatchingTheirNameOrStagedFile_AreNotRun()
     {
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             w.Run(EvleLia, "--once");
             w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.1");
@@ -175,7 +165,7 @@ public class ServiceTests
     [Fact]
     public void Download_ResumesAPrefix_AndDiscardsAnOverlongPart()
     {
-        using (World w = Outdated())
+        using (World w = World.Outdated())
         {
             byte[] whole = File.ReadAllBytes(World.Stub);
             Directory.CreateDirectory(Path.Combine(w.Root, "staging"));
@@ -221,7 +211,7 @@ public class ServiceTests
     public void RunningBridge_MustAnswerOnItsPort()
     {
         foreach (bool answering in new[] { false, true })
-            using (World w = Outdated())
+            using (World w = World.Outdated())
             {
                 string bridge = Path.Combine(w.Programs, "Bridge", "Mivador Desktop Bridge.exe");
                 File.WriteAllText(Path.Combine(w.Dir, "processes"), bridge + "\n");
@@ -234,5 +224,53 @@ public class ServiceTests
                 Assert.Contains("\"status\":\"" + (answering ? "done" : "failed") + "\"", w.Result("apply-tallyplug-2.0.0.json"));
                 Assert.Equal(!answering, r.Output.Contains("the bridge did not come back (answers: False, process: True)"));
             }
+    }
+
+    [Fact]
+    public void CheckRequest_WhileConsoleRuns_IsDone_OrOfflineWithTheServerDown()
+    {
+        using (World w = World.Outdated())
+        {
+            w.Env["EVLELIA_START_DELAY"] = "600";
+            Process console = w.Start(EvleLia, "--console");
+            Assert.True(World.Until(() => w.Output(console).Contains("Mivador Update Service started"), 30));
+            File.WriteAllText(Path.Combine(w.Root, "requests", "check-abcd1234.json"), "{}");
+            Assert.True(World.Until(() => w.Result("check-abcd1234.json").Contains("\"done\""), 30));
+            Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            foreach (int pid in World.Pids(w.Pub)) World.kill(pid, World.SIGKILL);
+            File.WriteAllText(Path.Combine(w.Root, "requests", "check-efgh5678.json"), "{}");
+            Assert.True(World.Until(() => w.Result("check-efgh5678.json").Contains("\"offline\""), 60));
+        }
+    }
+
+    // Ctrl+C reaches a console program through its terminal: script gives it one.
+    [Fact]
+    public void Console_ChecksAfterTheStartDelay_UntilCtrlC()
+    {
+        using (World w = World.Outdated())
+        {
+            w.Env["EVLELIA_START_DELAY"] = "3";
+            Process terminal = w.Start("script", "-qec", "mono \"" + EvleLia + "\" --console", "/dev/null");
+            string log = Path.Combine(w.Root, "updater.log");
+            Assert.True(World.Until(() => World.Read(log).Contains("Mivador Update Service started"), 30));
+            Assert.False(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            Assert.True(World.Until(() => File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")), 60));
+            World.kill(World.Pids("mono\0" + EvleLia + "\0--console").Single(), World.SIGINT);
+            Assert.Equal(0, w.Exit(terminal, 30));
+        }
+    }
+
+    [Fact]
+    public void Service_UnderMonoService_ChecksAndLogsItsStop()
+    {
+        using (World w = World.Outdated())
+        {
+            w.Env["EVLELIA_START_DELAY"] = "1";
+            string lockFile = Path.Combine(w.Dir, "service.lock");
+            Assert.Equal(0, w.Run("mono-service", "-l:" + lockFile, EvleLia).Code);
+            Assert.True(World.Until(() => File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")), 60));
+            World.kill(int.Parse(File.ReadAllText(lockFile).Trim()), World.SIGTERM);
+            Assert.True(World.Until(() => World.Read(Path.Combine(w.Root, "updater.log")).Contains("Mivador Update Service stopped"), 30));
+        }
     }
 }

@@ -62,6 +62,17 @@ sealed class World : IDisposable
         }
     }
 
+    // TallyPlug 1.0.0 and bridge 0.1.12 installed; TallyPlug 2.0.0 and bridge 0.1.14 published.
+    public static World Outdated()
+    {
+        World w = new World();
+        w.Install("tallyplug-desktop-setup-1.0.0.exe");
+        w.Install("bridge-desktop-setup-0.1.12.exe");
+        w.Publish("tallyplug", "tallyplug-desktop-setup-2.0.0.exe");
+        w.Publish("bridge", "bridge-desktop-setup-0.1.14.exe");
+        return w;
+    }
+
     static string FindRepo(string dir)
     {
         while (!File.Exists(Path.Combine(dir, "Mivador.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -98,8 +109,11 @@ sealed class World : IDisposable
             if (kv.Value == null) psi.EnvironmentVariables.Remove(kv.Key); else psi.EnvironmentVariables[kv.Key] = kv.Value;
         Process p = new Process { StartInfo = psi };
         StringBuilder output = new StringBuilder();
+        CountdownEvent ends = new CountdownEvent(2);
         outputs[p] = output;
-        DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        streamEnds[p] = ends;
+        started.Add(p);
+        DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); else ends.Signal(); };
         p.OutputDataReceived += add;
         p.ErrorDataReceived += add;
         p.Start();
@@ -109,13 +123,16 @@ sealed class World : IDisposable
     }
 
     readonly Dictionary<Process, StringBuilder> outputs = new Dictionary<Process, StringBuilder>();
+    readonly Dictionary<Process, CountdownEvent> streamEnds = new Dictionary<Process, CountdownEvent>();
+    readonly List<Process> started = new List<Process>();
 
     public string Output(Process p) { StringBuilder b = outputs[p]; lock (b) return b.ToString(); }
 
     public int Exit(Process p, int seconds = 120)
     {
         Assert.True(p.WaitForExit(seconds * 1000), "still running: " + Output(p));
-        p.WaitForExit();
+        // A program that it started, such as the bridge, may hold its output open.
+        streamEnds[p].Wait(3000);
         return p.ExitCode;
     }
 
@@ -196,7 +213,7 @@ sealed class World : IDisposable
         }) { IsBackground = true }.Start();
     }
 
-    // Process ids whose command line holds the given text.
+    // Process ids whose command line (its arguments ended by \0) holds the given text.
     public static IEnumerable<int> Pids(string text)
     {
         foreach (string d in Directory.GetDirectories("/proc"))
@@ -204,17 +221,20 @@ sealed class World : IDisposable
             int pid;
             string cmd;
             if (!int.TryParse(Path.GetFileName(d), out pid)) continue;
-            try { cmd = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); } catch (Exception) { continue; }
+            try { cmd = File.ReadAllText(Path.Combine(d, "cmdline")); } catch (Exception) { continue; }
             if (cmd.Contains(text)) yield return pid;
         }
     }
 
-    public static void Signal(int pid, string signal) { Process.Start("kill", "-" + signal + " " + pid).WaitForExit(); }
+    [System.Runtime.InteropServices.DllImport("libc")]
+    public static extern int kill(int pid, int signal);
+    public const int SIGINT = 2, SIGKILL = 9, SIGTERM = 15;
 
     public void Dispose()
     {
         if (api != null) api.Close();
-        foreach (int pid in Pids(Dir).ToList()) Signal(pid, "KILL");
+        foreach (Process p in started) if (!p.HasExited) kill(p.Id, SIGKILL);
+        foreach (int pid in Pids(Dir).ToList()) kill(pid, SIGKILL);
         try { Directory.Delete(Dir, true); } catch (Exception) { }
     }
 }
