@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -227,7 +229,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void CheckRequest_WhileConsoleRuns_IsDone_OrOfflineWithTheServerDown()
+    public void CheckRequest_WhileConsoleRuns_IsDone_OrRunningThenOfflineWithTheServerDown()
     {
         using (World w = World.Outdated())
         {
@@ -237,9 +239,14 @@ public class ServiceTests
             File.WriteAllText(Path.Combine(w.Root, "requests", "check-abcd1234.json"), "{}");
             Assert.True(World.Until(() => w.Result("check-abcd1234.json").Contains("\"done\""), 30));
             Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
+            // The server hangs: its port takes connections and never answers.
             foreach (int pid in World.Pids(w.Pub)) World.kill(pid, World.SIGKILL);
+            TcpListener hung = new TcpListener(IPAddress.Loopback, new Uri(w.Site).Port);
+            Assert.True(World.Until(() => { try { hung.Start(); return true; } catch (SocketException) { return false; } }, 10));
             File.WriteAllText(Path.Combine(w.Root, "requests", "check-efgh5678.json"), "{}");
+            Assert.True(World.Until(() => w.Result("check-efgh5678.json").Contains("\"running\""), 5));
             Assert.True(World.Until(() => w.Result("check-efgh5678.json").Contains("\"offline\""), 60));
+            hung.Stop();
         }
     }
 
