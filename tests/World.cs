@@ -15,7 +15,7 @@ using Xunit;
 
 // One test's machine: its own data folder, registry, program folder, temp folder, sc.exe records
 // and update server (stubs/update_server.py over https://localhost). Dispose ends every process
-// started below its folder.
+// it started and every one started below its folder.
 sealed class World : IDisposable
 {
     public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -112,7 +112,6 @@ sealed class World : IDisposable
         CountdownEvent ends = new CountdownEvent(2);
         outputs[p] = output;
         streamEnds[p] = ends;
-        started.Add(p);
         DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); else ends.Signal(); };
         p.OutputDataReceived += add;
         p.ErrorDataReceived += add;
@@ -124,7 +123,6 @@ sealed class World : IDisposable
 
     readonly Dictionary<Process, StringBuilder> outputs = new Dictionary<Process, StringBuilder>();
     readonly Dictionary<Process, CountdownEvent> streamEnds = new Dictionary<Process, CountdownEvent>();
-    readonly List<Process> started = new List<Process>();
 
     public string Output(Process p) { StringBuilder b = outputs[p]; lock (b) return b.ToString(); }
 
@@ -162,12 +160,11 @@ sealed class World : IDisposable
     }
 
     // Puts the installer stand-in, or the given bytes, on the update server as folder/name.
-    public string Publish(string folder, string name, byte[] content = null)
+    public void Publish(string folder, string name, byte[] content = null)
     {
         string file = Path.Combine(Pub, folder, name);
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         if (content == null) File.Copy(Stub, file, true); else File.WriteAllBytes(file, content);
-        return file;
     }
 
     // A folder holding tallyplug-setup.exe with libuser32.so and the given setups beside it.
@@ -233,7 +230,7 @@ sealed class World : IDisposable
     public void Dispose()
     {
         if (api != null) api.Close();
-        foreach (Process p in started) if (!p.HasExited) kill(p.Id, SIGKILL);
+        foreach (Process p in outputs.Keys) if (!p.HasExited) kill(p.Id, SIGKILL);
         foreach (int pid in Pids(Dir).ToList()) kill(pid, SIGKILL);
         try { Directory.Delete(Dir, true); } catch (Exception) { }
     }
