@@ -37,7 +37,12 @@ public class ServiceTests
     {
         using (World w = World.Outdated())
         {
+            // Settings that cannot be read are used as defaults, and left as they are.
+            string settings = "{\"channel\": \"production\"\n \"maxKBps\": 4096}";
+            Directory.CreateDirectory(w.Root);
+            File.WriteAllText(Path.Combine(w.Root, "updater.json"), settings);
             Assert.Equal(0, w.Run(EvleLia, "--once").Code);
+            Assert.Equal(settings, World.Read(Path.Combine(w.Root, "updater.json")));
             Assert.True(File.Exists(w.Staging("tallyplug-desktop-setup-2.0.0.exe")));
             Assert.True(File.Exists(w.Staging("bridge-desktop-setup-0.1.14.exe")));
             string state = World.Read(Path.Combine(w.Root, "updater-state.json"));
@@ -99,6 +104,33 @@ public class ServiceTests
             Assert.True(File.Exists(Path.Combine(w.Root, "previous", "bridge", "bridge-desktop-setup-0.1.14.exe")));
             Assert.True(File.Exists(Path.Combine(w.Root, "previous", "tallyplug", "tallyplug-desktop-setup-2.0.0.exe")));
             Assert.False(File.Exists(Path.Combine(w.Root, "requests", "apply-tallyplug-2.0.0.json")));
+        }
+    }
+
+    // The apply is accepted while the check loop waits on the lookup, which then offers 3.0.0; the
+    // apply waits for another product's connection to the bridge meanwhile.
+    [Fact]
+    public void Apply_AcceptedDuringALookup_KeepsItsStagedBuild()
+    {
+        using (World w = World.Outdated())
+        {
+            w.Run(EvleLia, "--once");
+            w.Publish("tallyplug", "tallyplug-desktop-setup-3.0.0.exe");
+            w.Install("otherapp-desktop-setup-1.0.0.exe");
+            File.WriteAllText(Path.Combine(w.Dir, "connections"), Path.Combine(w.Programs, "otherapp", "otherapp.exe") + "\n");
+            w.Env["EVLELIA_CONNECTIONS_FAKE"] = Path.Combine(w.Dir, "connections");
+            w.Env["EVLELIA_START_DELAY"] = "0";
+            w.Env["EVLELIA_INTERVAL_SEC"] = "600";
+            w.Api("{}", body =>
+            {
+                if (!body.Contains("\"tallyplug\"")) return;
+                w.Request("apply-tallyplug-2.0.0.json", "tallyplug", "2.0.0");
+                World.Until(() => w.Result("apply-tallyplug-2.0.0.json").Contains("\"running\""), 30);
+            });
+            w.Start(EvleLia, "--console");
+            Assert.True(World.Until(() => w.Result("apply-tallyplug-2.0.0.json").Contains("finishedAt\":\""), 60));
+            Assert.Contains("\"status\":\"done\"", w.Result("apply-tallyplug-2.0.0.json"));
+            Assert.Equal("2.0.0", w.Installed("TallyPlug"));
         }
     }
 

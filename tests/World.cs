@@ -186,8 +186,9 @@ sealed class World : IDisposable
 
     public string Staging(string name) { return Path.Combine(Root, "staging", name); }
 
-    // An update API at http://127.0.0.1 that answers every request with the given JSON.
-    public void Api(string json)
+    // An update API at http://127.0.0.1 that answers every request with the given JSON, after
+    // handing the request's body to ahead, if given.
+    public void Api(string json, Action<string> ahead = null)
     {
         int port = FreePort();
         api = new HttpListener();
@@ -201,6 +202,7 @@ sealed class World : IDisposable
                 while (true)
                 {
                     HttpListenerContext c = api.GetContext();
+                    if (ahead != null) ahead(new StreamReader(c.Request.InputStream).ReadToEnd());
                     byte[] body = Encoding.UTF8.GetBytes(json);
                     c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();

@@ -33,17 +33,19 @@ internal static class Cfg
         string manifest = "https://downloads.updates.example/download/";
         string cfgFile = Path.Combine(Root, "updater.json");
         Dictionary<string, object> d = null;
-        try { if (File.Exists(cfgFile)) d = J.Parse(File.ReadAllText(cfgFile)); }
+        bool exists = File.Exists(cfgFile);
+        try { if (exists) d = J.Parse(File.ReadAllText(cfgFile)); }
         catch { }
         if (d == null)
         {
-            // Defaults are written once so an operator can see and change them in place.
+            // Defaults are written once so an operator can see and change them in place. A file
+            // that exists but cannot be read is left as it is, and the defaults are used.
             d = new Dictionary<string, object>();
             d["api"] = api;
             d["manifest"] = manifest;
             d["channel"] = Channel;
             d["maxKBps"] = MaxKBps;
-            try { Util.WriteAtomic(cfgFile, J.Ser(d)); } catch { }
+            if (!exists) try { Util.WriteAtomic(cfgFile, J.Ser(d)); } catch { }
         }
         api = J.S(d, "api") ?? api;
         manifest = J.S(d, "manifest") ?? manifest;

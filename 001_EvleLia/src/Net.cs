@@ -25,7 +25,12 @@ internal static class Net
             using (r.GetResponse()) { }
             return true;
         }
-        catch (WebException ex) { return ex.Response != null; }   // an HTTP answer still proves reachability
+        catch (WebException ex)
+        {
+            if (ex.Response == null) return false;
+            ex.Response.Close();
+            return true;   // an HTTP answer still proves reachability
+        }
         catch { return false; }
     }
 

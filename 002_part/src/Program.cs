@@ -33,9 +33,11 @@ static class Program
     {
         // Returns a non-empty argument untouched when it has no space, tab or quote. An empty
         // argument becomes "" so it still counts as one argument. Embedded quotes are escaped with
-        // a backslash, so a"b becomes "a\"b".
+        // a backslash, so a"b becomes "a\"b", and trailing backslashes are doubled so they do not
+        // escape the closing quote.
         if (a.Length > 0 && a.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0) return a;
-        return "\"" + a.Replace("\"", "\\\"") + "\"";
+        string q = a.Replace("\"", "\\\"");
+        return "\"" + q + q.Substring(q.TrimEnd('\\').Length) + "\"";
     }
 
     // Offline bundle inside the setup folder, if one is there.
@@ -711,8 +713,9 @@ static class Program
         minVersion = new Version("0.1.12");
         Version have = InstalledBridge();
 
-        // A bundled bridge setup is not used when the full edition is already installed.
-        if (bundled != null && BridgeEditionKept())
+        // A bundled bridge setup is not used when the full edition is already installed, nor when
+        // it is older than minVersion, which the download path refuses as well.
+        if (bundled != null && (BridgeEditionKept() || bundledBridge < minVersion))
             bundled = null;
 
         // A bundled bridge is used only when nothing is installed or the bundle is newer.

@@ -36,6 +36,7 @@ namespace EvleLia {
         Thread requestThread;
         FileSystemWatcher watcher;
         bool checking;
+        readonly List<string> checkWaiters = new List<string>();
 
         // Request file names: apply-<product>-<version>.json and check-<token>.json.
         static readonly Regex RequestName = new Regex(@"^apply-([a-z0-9_]+)-(\d+(?:\.\d+){1,3})\.json$",
@@ -56,9 +57,12 @@ namespace EvleLia {
                 SecurityIdentifier users = new SecurityIdentifier(
                     WellKnownSidType.BuiltinUsersSid, null);
                 // The data folder itself must stay unwritable for an ordinary user:
-                // otherwise someone could plant files for the next update.
+                // otherwise someone could plant files for the next update. It stops inheriting
+                // from its parent, and users keep only the read rule below.
                 DirectoryInfo f = new DirectoryInfo(Cfg.Root);
                 DirectorySecurity f1 = f.GetAccessControl();
+                f1.SetAccessRuleProtection(true, true);
+                f1.PurgeAccessRules(users);
                 f1.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.ReadAndExecute,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None, AccessControlType.Allow));
@@ -437,6 +441,8 @@ namespace EvleLia {
             string bridgeFile = b.Bridge == null ? null : Staged("bridge", b.Bridge.Version);
 
             lock (gate) {
+                // An apply accepted while the lookup ran keeps its pending entry and staged file.
+                if (applying.Contains(code)) return true;
                 Dictionary<string, object> p = Pending();
                 Dictionary<string, object> rec = J.O(p, code);
                 if (rec != null) {
@@ -644,7 +650,7 @@ namespace EvleLia {
         }
 
         // One check runs at a time. A request that arrives while one runs is
-        // answered "running".
+        // answered "running", then given that check's final status.
         void HandleCheckRequest(string file) {
             Match m = CheckName.Match(Path.GetFileName(file));
             // The request file is deleted before its name is validated, so a malformed check
@@ -653,13 +659,14 @@ namespace EvleLia {
             if (!m.Success) return;
             string token = m.Groups[1].Value;
             lock (checkGate) {
-                // A duplicate request gets "running" and is never given a final status of its own.
-                if (checking) { WriteCheckResult(token, "running"); return; }
+                // A duplicate request gets "running" and the final status of the check that runs.
+                if (checking) { checkWaiters.Add(token); WriteCheckResult(token, "running"); return; }
                 checking = true;
             }
             WriteCheckResult(token, "running");
             new Thread(delegate() {
                 string status = "offline";
+                string[] waiters;
                 try {
                     lock (cycleGate) {
                         bool ok = Cycle();
@@ -668,9 +675,10 @@ namespace EvleLia {
                         status = ok ? "done" : "offline";
                     }
                 } catch (Exception e) { Log.Info("check now failed: " + e.Message); }
-                finally { lock (checkGate) checking = false; }
+                finally { lock (checkGate) { checking = false; waiters = checkWaiters.ToArray(); checkWaiters.Clear(); } }
                 Log.Info("check now finished: " + status);
                 WriteCheckResult(token, status);
+                foreach (string t in waiters) WriteCheckResult(t, status);
             }) { IsBackground = true }.Start();
         }
 
