@@ -405,6 +405,7 @@ namespace EvleLia {
                     }
                 } else Log.Info(c.Name + ": the update service gave no usable answer, trying the fallback");
             } catch (Exception e) {
+                if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
                 Log.Info(c.Name + ": update service not reachable (" + e.Message + "), trying the fallback");
             }
             if (answered) return primary;
@@ -423,6 +424,7 @@ namespace EvleLia {
                 if (inst != null && off <= inst) return null;
                 return b;
             } catch (Exception e) {
+                if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
                 Log.Info(c.Name + ": could not check for updates (" + e.Message + "), will retry later");
                 failed = true;
                 return null;
@@ -574,6 +576,7 @@ namespace EvleLia {
                     // A 416 reply means the stored prefix does not fit the server's file, so the
                     // part file is dropped and the next attempt starts fresh.
                     if (hr != null && hr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) Util.TryDelete(part);
+                    if (hr != null) hr.Close();
                     Log.Info("download attempt failed: " + we.Message);
                 } catch (Exception e) { Log.Info("download attempt failed: " + e.Message); }
                 // There is no pause after the last attempt. The waits are 5 s and 20 s between the
