@@ -307,6 +307,7 @@ static class Program
             bridgeInstallerVersion = got.ToString();
             return dest;
         } catch (Exception e) {
+            if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
             Log("download attempt: " + e.Message);
             // Any exception keeps the partial download, including a timeout or a refused
             // connection.
