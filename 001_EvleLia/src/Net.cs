@@ -22,16 +22,19 @@ internal static class Net
         {
             Uri u = new Uri(url);
             HttpWebRequest r = Open(u.GetLeftPart(UriPartial.Authority) + "/", "GET", 6000);
-            using (r.GetResponse()) { }
+            using (Answer(r)) { }
             return true;
         }
-        catch (WebException ex)
-        {
-            if (ex.Response == null) return false;
-            ex.Response.Close();
-            return true;   // an HTTP answer still proves reachability
-        }
+        catch (WebException ex) { return ex.Response != null; }   // an HTTP answer still proves reachability
         catch { return false; }
+    }
+
+    // The error response a failed request carries is closed, so it does not hold its pooled
+    // connection; the exception still carries it.
+    static HttpWebResponse Answer(HttpWebRequest req)
+    {
+        try { return (HttpWebResponse)req.GetResponse(); }
+        catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); throw; }
     }
 
     public static string ReadAll(HttpWebResponse r)
@@ -47,11 +50,11 @@ internal static class Net
         byte[] body = Encoding.UTF8.GetBytes(json);
         req.ContentLength = body.Length;
         using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-        using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) return ReadAll(resp);
+        using (HttpWebResponse resp = Answer(req)) return ReadAll(resp);
     }
 
     public static string Get(string url)
     {
-        using (HttpWebResponse r = (HttpWebResponse)Open(url, "GET", 30000).GetResponse()) return ReadAll(r);
+        using (HttpWebResponse r = Answer(Open(url, "GET", 30000))) return ReadAll(r);
     }
 }

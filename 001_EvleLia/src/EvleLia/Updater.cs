@@ -405,7 +405,6 @@ namespace EvleLia {
                     }
                 } else Log.Info(c.Name + ": the update service gave no usable answer, trying the fallback");
             } catch (Exception e) {
-                if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
                 Log.Info(c.Name + ": update service not reachable (" + e.Message + "), trying the fallback");
             }
             if (answered) return primary;
@@ -424,7 +423,6 @@ namespace EvleLia {
                 if (inst != null && off <= inst) return null;
                 return b;
             } catch (Exception e) {
-                if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
                 Log.Info(c.Name + ": could not check for updates (" + e.Message + "), will retry later");
                 failed = true;
                 return null;
