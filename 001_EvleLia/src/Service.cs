@@ -4,11 +4,11 @@ using System.ServiceProcess;
 using System.Threading;
 using EvleLia;
 
-internal sealed class UpdaterServiceBase : ServiceBase
+internal sealed class UpdaterService : ServiceBase
 {
     private Updater updater;
 
-    public UpdaterServiceBase()
+    public UpdaterService()
     {
         ServiceName = "EvleLia";
         CanStop = true;
@@ -114,7 +114,7 @@ internal static class Program
                 Console.WriteLine("Mivador Update Service. Options: --console, --once, --install, --uninstall");
                 return 0;
             }
-            ServiceBase.Run(new UpdaterServiceBase());
+            ServiceBase.Run(new UpdaterService());
             return 0;
         }
         catch (Exception e)

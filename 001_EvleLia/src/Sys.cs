@@ -12,15 +12,12 @@ internal sealed class Comp
     public string Location;
     public string Exe;
     public string Edition = "full";
-
-    public Comp() { }
 }
 
 internal sealed class Proc
 {
     public int Pid;
     public string Path;
-    public Proc() { }
 }
 
 internal static class Sys

@@ -20,8 +20,6 @@ using Microsoft.Win32;
 // check now. Every decision and error is logged.
 
 namespace EvleLia {
-    // ---------------------------------------------------------------- updater brain
-
     sealed class Updater {
         readonly object gate = new object();
         string bridgeEdition = "";
@@ -39,7 +37,7 @@ namespace EvleLia {
         readonly List<string> checkWaiters = new List<string>();
 
         // Request file names: apply-<product>-<version>.json and check-<token>.json.
-        static readonly Regex RequestName = new Regex(@"^apply-([a-z0-9_]+)-(\d+(?:\.\d+){1,3})\.json$",
+        static readonly Regex ApplyName = new Regex(@"^apply-([a-z0-9_]+)-(\d+(?:\.\d+){1,3})\.json$",
             RegexOptions.IgnoreCase);
         static readonly Regex CheckName = new Regex(@"^check-([a-z0-9]{4,40})\.json$",
             RegexOptions.IgnoreCase);
@@ -59,25 +57,25 @@ namespace EvleLia {
                 // The data folder itself must stay unwritable for an ordinary user:
                 // otherwise someone could plant files for the next update. It stops inheriting
                 // from its parent, and users keep only the read rule below.
-                DirectoryInfo f = new DirectoryInfo(Cfg.Root);
-                DirectorySecurity f1 = f.GetAccessControl();
-                f1.SetAccessRuleProtection(true, true);
-                f1.PurgeAccessRules(users);
-                f1.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.ReadAndExecute,
+                DirectoryInfo root = new DirectoryInfo(Cfg.Root);
+                DirectorySecurity rootRules = root.GetAccessControl();
+                rootRules.SetAccessRuleProtection(true, true);
+                rootRules.PurgeAccessRules(users);
+                rootRules.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.ReadAndExecute,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None, AccessControlType.Allow));
-                f.SetAccessControl(f1);
+                root.SetAccessControl(rootRules);
 
-                DirectoryInfo d = new DirectoryInfo(Cfg.Sub("requests"));
-                DirectorySecurity fa = d.GetAccessControl();
+                DirectoryInfo requests = new DirectoryInfo(Cfg.Sub("requests"));
+                DirectorySecurity requestRules = requests.GetAccessControl();
                 // Only requests\ lets ordinary users write, so products can drop request files
                 // there. The rest of the data folder grants them read access only.
-                fa.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.Modify,
+                requestRules.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.Modify,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None, AccessControlType.Allow));
-                d.SetAccessControl(fa);
-            } catch (Exception fb) {
-                Log.Info("could not adjust folder permissions: " + fb.Message);
+                requests.SetAccessControl(requestRules);
+            } catch (Exception e) {
+                Log.Info("could not adjust folder permissions: " + e.Message);
             }
         }
 
@@ -126,8 +124,6 @@ namespace EvleLia {
             loopThread = new Thread(CheckLoop); loopThread.IsBackground = true; loopThread.Start();
         }
 
-        // ------------------------------------------------------------------ channel
-
         // Waits here until the service is stopped.
         public void WaitUntilStopped() {
             stop.WaitOne();
@@ -139,7 +135,7 @@ namespace EvleLia {
             if (watcher != null) watcher.Dispose();
         }
 
-        // The `check` command: one pass that handles waiting requests, runs one
+        // The --once option: one pass that handles waiting requests, runs one
         // check and returns.
         public void RunOnce() {
             EnsureFolders();
@@ -213,10 +209,8 @@ namespace EvleLia {
         // build that breaks on this machine cannot be re-downloaded and re-run every
         // cycle. Expired entries are removed here.
         bool IsBad(string code, string version) {
-            Dictionary<string, object> bad;
-            bool result;
             lock (gate) {
-                bad = Bad();
+                Dictionary<string, object> bad = Bad();
                 List<string> expired = new List<string>();
                 bool found = false;
                 foreach (KeyValuePair<string, object> kv in bad) {
@@ -230,9 +224,8 @@ namespace EvleLia {
                     if (kv.Key.Equals(code + "@" + version, StringComparison.OrdinalIgnoreCase)) found = true;
                 }
                 if (expired.Count > 0) { foreach (string k in expired) bad.Remove(k); SaveState(); }
-                result = found;
+                return found;
             }
-            return result;
         }
 
         void MarkBad(string code, string version) {
@@ -553,14 +546,14 @@ namespace EvleLia {
                     }
                     // A part file already exactly the right size skips the request and goes
                     // straight to verification.
-                    long got2 = new FileInfo(part).Length;
-                    if (got2 < size) {
+                    long stored = new FileInfo(part).Length;
+                    if (stored < size) {
                         // The connection ended before the transfer did. That leaves a
                         // valid *prefix* on disk, which is exactly what resuming wants:
                         // keep it and let the next attempt ask for the rest.
                         Log.Info("download of " + Path.GetFileName(dest) + " stopped at "
-                            + got2 + " of " + size + " bytes, will resume");
-                    } else if (got2 == size && Util.Sha256File(part).Equals(sha, StringComparison.OrdinalIgnoreCase)) {
+                            + stored + " of " + size + " bytes, will resume");
+                    } else if (stored == size && Util.Sha256File(part).Equals(sha, StringComparison.OrdinalIgnoreCase)) {
                         Util.TryDelete(dest);
                         File.Move(part, dest);
                         return true;
@@ -697,7 +690,7 @@ namespace EvleLia {
             string code = (J.S(req, "product") ?? "").ToLowerInvariant();
             string version = J.S(req, "version") ?? "";
 
-            Match fm = RequestName.Match(name);
+            Match fm = ApplyName.Match(name);
             // The file name must repeat the product and version given in the body. The version is
             // compared exactly, while the product is compared without regard to case.
             if (!fm.Success || fm.Groups[1].Value.ToLowerInvariant() != code || fm.Groups[2].Value != version) {
