@@ -264,7 +264,7 @@ static class Program
                     // A 200 reply to a range request carries the whole file. It overwrites the
                     // part file from the start instead of appending.
                     if (!resuming) have = 0;          // server ignored the range: its copy is whole
-                    long got2 = have;
+                    long received = have;
                     int lastPct = -1;
                     using (Stream s = resp.GetResponseStream())
                     using (FileStream fs = new FileStream(part, resuming ? FileMode.Append : FileMode.Create, FileAccess.Write)) {
@@ -272,10 +272,10 @@ static class Program
                         int n;
                         while ((n = s.Read(buf, 0, buf.Length)) > 0) {
                             fs.Write(buf, 0, n);
-                            got2 += n;
+                            received += n;
                             // The download fills 4-50 on the bar. Example: 50% done gives 4 +
                             // 50*46/100 = 27.
-                            int pct = expectedSize > 0 ? (int)(got2 * 100 / expectedSize) : 0;
+                            int pct = expectedSize > 0 ? (int)(received * 100 / expectedSize) : 0;
                             if (pct != lastPct) { lastPct = pct; SetStatus("Getting TallyPlug ready for you...", 4 + pct * 46 / 100); }
                         }
                     }
@@ -307,7 +307,8 @@ static class Program
             bridgeInstallerVersion = got.ToString();
             return dest;
         } catch (Exception e) {
-            if (e is WebException && ((WebException)e).Response != null) ((WebException)e).Response.Close();
+            WebException we = e as WebException;
+            if (we != null && we.Response != null) we.Response.Close();
             Log("download attempt: " + e.Message);
             // Any exception keeps the partial download, including a timeout or a refused
             // connection.
@@ -557,9 +558,9 @@ static class Program
     static string BridgeExePath()
     {
         try {
-            using (Microsoft.Win32.RegistryKey base64 = Microsoft.Win32.RegistryKey.OpenBaseKey(
+            using (Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(
                     Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
-            using (Microsoft.Win32.RegistryKey key = base64.OpenSubKey(@"Software\Mivador\Bridge")) {
+            using (Microsoft.Win32.RegistryKey key = hklm.OpenSubKey(@"Software\Mivador\Bridge")) {
                 if (key == null) return null;
                 object loc = key.GetValue("InstallLocation");
                 // Surrounding quotes in the stored path are stripped. An empty value is treated as
@@ -630,9 +631,8 @@ static class Program
                 Log("bridge program not found, nothing to start");
                 return;
             }
-            bool running = ProcessRunning(exe);
             int timeout = 30;
-            if (running) {
+            if (ProcessRunning(exe)) {
                 Log("bridge already running");
                 return;
             }
@@ -816,13 +816,13 @@ static class Program
 
     static string ProductExePath()
     {
-        string regDir = null;
-        string dir = ProductDir(out regDir);
+        string regExe;
+        string dir = ProductDir(out regExe);
 
         if (dir == null || !Directory.Exists(dir)) return null;
         // Order matters: the exe named by the updater comes first, then the registered one, then
         // the default name.
-        foreach (string candidate in new[] { waitExe, regDir, "TallyPlug.exe" }) {
+        foreach (string candidate in new[] { waitExe, regExe, "TallyPlug.exe" }) {
             if (!string.IsNullOrEmpty(candidate) && File.Exists(Path.Combine(dir, candidate)))
                 return Path.Combine(dir, candidate);
         }
@@ -858,9 +858,8 @@ static class Program
         SetStatus("Updating TallyPlug... this takes a few minutes. Please keep this window open.");
         Log("waiting for the update of " + waitProduct + " " + waitVersion);
 
-        // Despite the name, this is the start time. Elapsed time is measured from it up to 1500 s
-        // (25 minutes).
-        DateTime deadline = DateTime.UtcNow;
+        // Elapsed time is measured from the start, up to 1500 s (25 minutes).
+        DateTime startedAt = DateTime.UtcNow;
         string status = null;
         bool setBusy = false;
         while (true) {
@@ -868,7 +867,7 @@ static class Program
             // These three are the final states. Anything else, including a missing file, keeps
             // polling.
             if (status == "done" || status == "rolledback" || status == "failed") break;
-            double t = (DateTime.UtcNow - deadline).TotalSeconds;
+            double t = (DateTime.UtcNow - startedAt).TotalSeconds;
             if (t >= maxWaitSeconds) {
                 Log("gave up waiting for the update result");
                 break;
